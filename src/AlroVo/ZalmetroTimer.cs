@@ -115,6 +115,9 @@ namespace AlroVo
 
         private static void LogTimerUsers(string text)
         {
+            ZalmetroLog.WriteLine(text);
+            foreach (timerUserInfo info in timerUsers)
+                ZalmetroLog.WriteLine("  " + info.TimerUser.LogId + " elapses at " + LogTime(info.ElapseTime));
         }/*LogTimerUsers*/
 
         /// <summary>
