@@ -4,6 +4,9 @@ using AlroVo;
 using CableUpdateToolComm;
 using Xunit;
 
+// The timer calls back on a thread-pool thread, which tests blocking the pool in parallel would delay.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace CableUpdateTool.Tests
 {
 	public class HelperTests
