@@ -178,10 +178,13 @@ namespace CableUpdateToolComm
 		/// </summary>
 		public void Cancel()
 		{
-			if (bootloaderComm != null)
-				bootloaderComm.CancelUpload();
-			else if (firmwareComm != null)
-				firmwareComm.CancelUpload();
+			// Each field is read once, as the comm thread clears it when its step ends.
+			BootloaderComm bootloader = this.bootloaderComm;
+			FirmwareComm firmware = this.firmwareComm;
+			if (bootloader != null)
+				bootloader.CancelUpload();
+			else if (firmware != null)
+				firmware.CancelUpload();
 
 			DisposeCommunication();
 		}
