@@ -91,8 +91,10 @@ namespace CableUpdateTool.Tests
 			string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Firmwares", "Max");
 			Directory.CreateDirectory(dir);
 			byte[][] files = new byte[][] { new byte[61 * 4096], new byte[24 * 4096] };
-			new Random().NextBytes(files[0]);
-			new Random().NextBytes(files[1]);
+			// One generator: on .NET Framework two made at once can share a seed and give both files the same bytes.
+			Random random = new Random();
+			random.NextBytes(files[0]);
+			random.NextBytes(files[1]);
 			File.WriteAllBytes(Path.Combine(dir, "maxonl.bin"), files[0]);
 			File.WriteAllBytes(Path.Combine(dir, "mdesktop.bin"), files[1]);
 			return files;
