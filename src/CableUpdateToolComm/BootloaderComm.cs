@@ -60,7 +60,7 @@ namespace CableUpdateToolComm
                 int loops = 0;
                 // Waits at most 29 sleeps of 10 ms, about 290 ms, for the port's output buffer to
                 // drain.
-                while (!cancelUpload && comPort.BytesToWrite > 0 && (++loops) < 30)
+                while (!cancelUpload && comPort.BytesToWrite > 0 && (++loops) < maxTriesBootloader)
                 {
                     System.Threading.Thread.Sleep(10);
                 }

@@ -38,7 +38,7 @@ namespace CableUpdateToolComm
 		{
 			get
 			{
-				return 86;
+				return BootloaderComm.TotalPagesToUpload + FirmwareComm.TotalPagesToUpload;
 			}
 		}
 
