@@ -13,15 +13,15 @@ namespace AlroVo
 		/// <summary>
 		/// These 0xffxx codes are positive ints from 65281 to 65535, above every other code here.
 		/// </summary>
-		OMT = unchecked((int)0xff01),
-		ROUTER = unchecked((int)0xff02),
-		OMB = unchecked((int)0xff03),
-		OMB_SLAVE = unchecked((int)0xff04),
-		OMB_2 = unchecked((int)0xff05),
-		OMB_3 = unchecked((int)0xff06),
+		OMT = 0xff01,
+		ROUTER = 0xff02,
+		OMB = 0xff03,
+		OMB_SLAVE = 0xff04,
+		OMB_2 = 0xff05,
+		OMB_3 = 0xff06,
 
 		RF_PRINTERSTATION = 0x800,
 
-		UNDEFINED = unchecked((int)0xffff)
+		UNDEFINED = 0xffff
 	}
 }

@@ -230,9 +230,8 @@ namespace CableUpdateToolComm
 					br = new BinaryReader(
 						new FileStream(firmwareFileOnline, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
 
-					CommunicationState subState = UploadFirmware(br, nrPagesFirstPartOnline, startPageFirstPartOnlineOnDevice);
-					retState = subState;
-					if (subState == CommunicationState.Successfull)
+					retState = UploadFirmware(br, nrPagesFirstPartOnline, startPageFirstPartOnlineOnDevice);
+					if (retState == CommunicationState.Successfull)
 					{
 						// und der zweite teil
 						if ((retState = UploadFirmware(br, nrPagesSecondPartOnline, startPageSecondPartOnlineOnDevice)) == CommunicationState.Successfull)
