@@ -134,11 +134,11 @@ namespace AlroVo
             {
                 timer.Stop();
                 nextElapseTime = timerUsers[0].ElapseTime;
-                System.TimeSpan tmp = nextElapseTime - DateTime.Now;
+                System.TimeSpan timeToElapse = nextElapseTime - DateTime.Now;
                 // A deadline already passed gets 1 ms, so it fires almost at once, because
                 // Interval must be positive.
-                if (tmp.TotalMilliseconds > 0)
-                    timer.Interval = tmp.TotalMilliseconds;
+                if (timeToElapse.TotalMilliseconds > 0)
+                    timer.Interval = timeToElapse.TotalMilliseconds;
                 else
                     timer.Interval = 1;
             }

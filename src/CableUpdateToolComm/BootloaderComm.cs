@@ -51,7 +51,7 @@ namespace CableUpdateToolComm
                     Checksum sum = new Checksum(bytesToUpload);
                     uploadData[j++] = sum.SecondLowestByte;
                     uploadData[j++] = sum.LowestByte;
-                    for (int xor = 0; xor < 10; xor++)
+                    for (int trailerByte = 0; trailerByte < 10; trailerByte++)
                         uploadData[j++] = nrUnitsInBootloaderBlock;
 
                     comPort.Write(uploadData, 0, uploadData.Length);
